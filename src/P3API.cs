@@ -149,6 +149,7 @@ namespace P3API {
 			{
 				if(components != null)
 					components.Dispose();
+				p3MsgDialog.Dispose();
 			}
 			base.Dispose( disposing );
 		}
