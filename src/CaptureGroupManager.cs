@@ -182,10 +182,6 @@ namespace CaptureGroupManager
 			foreach (MicronPoint mp in points) {
 				if (mp.Status == drawingItemStatus.drawingItemUnselected || itemsExcluded.Contains(mp.itemsIndex))
 					continue;
-				// AutoScan lists come from outside: skip points that name no item.
-				if (mp.captureGroupIndex < 0 || mp.captureGroupIndex >= numberOfGroups ||
-					mp.itemsIndex < 0 || mp.itemsIndex >= groups[mp.captureGroupIndex].Count)
-					continue;
 				((drawingItem)groups[mp.captureGroupIndex][mp.itemsIndex]).Status = status;
 			}
 		}
@@ -287,9 +283,7 @@ namespace CaptureGroupManager
 			}
 			double total = cum[path.Count - 1];
 			int n;
-			if (step <= 0)
-				n = 1;	// no step: the start only
-			else if (closed)
+			if (closed)
 				n = (int)Math.Ceiling(total / step - 1e-6);
 			else
 				n = (int)Math.Floor(total / step + 1e-6) + 1;
@@ -318,17 +312,15 @@ namespace CaptureGroupManager
 		private static ArrayList GridInside(ArrayList pts, float sp) {
 			ArrayList result = new ArrayList();
 			RectangleF r = Bounds(pts);
-			if (sp > 0) {
-				int nx = Math.Max(1, (int)(r.Width / sp));
-				int ny = Math.Max(1, (int)(r.Height / sp));
-				float x0 = r.X + (r.Width - nx * sp) / 2 + sp / 2;
-				float y0 = r.Y + (r.Height - ny * sp) / 2 + sp / 2;
-				for (int j = 0; j < ny; j++) {
-					for (int i = 0; i < nx; i++) {
-						PointF p = new PointF(x0 + i * sp, y0 + j * sp);
-						if (PointInPolygon(pts, p))
-							result.Add(p);
-					}
+			int nx = Math.Max(1, (int)(r.Width / sp));
+			int ny = Math.Max(1, (int)(r.Height / sp));
+			float x0 = r.X + (r.Width - nx * sp) / 2 + sp / 2;
+			float y0 = r.Y + (r.Height - ny * sp) / 2 + sp / 2;
+			for (int j = 0; j < ny; j++) {
+				for (int i = 0; i < nx; i++) {
+					PointF p = new PointF(x0 + i * sp, y0 + j * sp);
+					if (PointInPolygon(pts, p))
+						result.Add(p);
 				}
 			}
 			if (result.Count == 0) {

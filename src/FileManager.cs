@@ -122,8 +122,8 @@ namespace FileManager
 			Directory.SetCurrentDirectory(applicationFolder);
 		}
 
+		// The log keeps no file open (each line is appended on its own), so nothing is left to close.
 		public void Shutdown() {
-			errorLogger.Close();
 		}
 
 		// A new file name in the user's report folder, unique even within one millisecond.
@@ -180,7 +180,6 @@ namespace FileManager
 	public class ErrorLogger
 	{
 		private string logFolder;
-		private StreamWriter writer;
 		private object logLock = new object();
 		private msgID highestID = msgID.infoIDNone;
 		private Hashtable messages = new Hashtable();
@@ -234,14 +233,12 @@ namespace FileManager
 			return id.ToString() + ": " + GetMessage(id);
 		}
 
+		// Each line is appended and the file closed at once, so no writer stays open.
 		public void WriteToLog(string s) {
 			lock (logLock) {
-				if (writer == null) {
-					Directory.CreateDirectory(logFolder);
-					writer = new StreamWriter(Path.Combine(logFolder, "P3API.log"), true);
-					writer.AutoFlush = true;
-				}
-				writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + s);
+				Directory.CreateDirectory(logFolder);
+				File.AppendAllText(Path.Combine(logFolder, "P3API.log"),
+					DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + s + Environment.NewLine);
 			}
 		}
 
@@ -259,16 +256,6 @@ namespace FileManager
 
 		public string GetHighestErrorMessage() {
 			return GetMessage(highestID);
-		}
-
-		// Closes the log file; the next line opens it again.
-		internal void Close() {
-			lock (logLock) {
-				if (writer != null) {
-					writer.Close();
-					writer = null;
-				}
-			}
 		}
 	}
 

@@ -1,9 +1,9 @@
+// Stand-in for the instrument: no device is attached here; keeps the instrument's state in memory
+// and finishes every command before it returns.
 using System;
 using System.Collections;
 using CommonTypesParms;
 
-// Stand-in for the instrument: no device is attached here; keeps the instrument's state in memory
-// and finishes every command before it returns.
 namespace HardwareManager
 {
 	public class hardwareManager
