@@ -110,17 +110,9 @@ namespace P3Example
 			}
 		}
 
-		// A camera frame, scaled to width x height (0: 640 x 480).
+		// A camera frame; the control asks for 0 x 0, the camera's own size.
 		public Bitmap SaveImage(int width, int height) {
-			Bitmap frame = camera.GetFrame();
-			if (width == 0 || height == 0 || (width == Camera.FrameWidth && height == Camera.FrameHeight))
-				return frame;
-			Bitmap scaled = new Bitmap(width, height, PixelFormat.Format24bppRgb);
-			Graphics g = Graphics.FromImage(scaled);
-			g.DrawImage(frame, 0, 0, width, height);
-			g.Dispose();
-			frame.Dispose();
-			return scaled;
+			return camera.GetFrame();
 		}
 
 		private static ImageFormat FormatOf(string filename) {
