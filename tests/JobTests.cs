@@ -54,6 +54,10 @@ namespace P3API.Tests
 				Assert.Contains(h.Api.GetLogMessage(msgID.errIDHWError), log);
 				Assert.Contains("errIDHWError", h.Api.GetLogMessage(msgID.errIDHWError));
 				Assert.Equal("Container not found: slide.", String.Format(h.Api.GetMessage(msgID.errIDContainerNotFound), "slide"));
+				foreach (msgID id in Enum.GetValues(typeof(msgID))) {
+					if (id != msgID.infoIDNone)
+						Assert.NotEqual("", h.Api.GetMessage(id));
+				}
 			}
 		}
 
