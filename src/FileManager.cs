@@ -60,7 +60,6 @@ namespace FileManager
 
 		// applicationFolder before UserLogin, applicationFolder/Users/<login name> after it.
 		private string userFolder;
-		private string lastReportFile = "";
 
 		public fileManager() {
 			userFolder = applicationFolder;
@@ -126,16 +125,15 @@ namespace FileManager
 		public void Shutdown() {
 		}
 
-		// A new file name in the user's report folder, unique even within one millisecond.
+		// A new file name in the user's report folder.
 		public string GetCapReportFilename() {
 			string stamp = "CapReport_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
 			string filename = Path.Combine(ReportFolder, stamp + ".txt");
 			int n = 1;
-			while (File.Exists(filename) || filename == lastReportFile) {
+			while (File.Exists(filename)) {
 				filename = Path.Combine(ReportFolder, String.Format("{0}_{1}.txt", stamp, n));
 				n++;
 			}
-			lastReportFile = filename;
 			return filename;
 		}
 
