@@ -10,8 +10,7 @@ namespace P3Example
 {
 	/// <summary>
 	/// The host's part: puts the control on itself, starts and stops the instrument, runs a script,
-	/// and answers the control's calls by name. None of the answers marshals to the UI thread: the
-	/// control also calls them from its cap-moving worker thread while the UI thread waits.
+	/// and answers the control's calls by name.
 	/// </summary>
 	public class HostForm : Form
 	{
@@ -85,8 +84,7 @@ namespace P3Example
 		public bool UpdateStatusBar(string text1, string text2, string text3, string text4) {
 			if (text1 != null) {
 				Console.WriteLine(text1);
-				if (!statusLabel.InvokeRequired)
-					statusLabel.Text = text1;
+				statusLabel.Text = text1;
 			}
 			return true;
 		}

@@ -173,8 +173,7 @@ namespace FileManager
 		}
 	}
 
-	// The message table and the log file (applicationFolder/Logs/P3API.log). Lines come from
-	// the UI thread and the worker thread, so writing is locked.
+	// The message table and the log file (applicationFolder/Logs/P3API.log); writing is locked.
 	public class ErrorLogger
 	{
 		private string logFolder;

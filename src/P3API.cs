@@ -76,7 +76,7 @@ namespace P3API {
 		private int StaticImagesOpened = 0;
 		private int SavedFocusIndex = -1;
 
-		//parameters and results of the container move thread
+		//parameters and results of the container move
 		private int _fromID;
 		private int _toID;
 		private containerType _toType;
@@ -1267,13 +1267,14 @@ namespace P3API {
 				System.Reflection.BindingFlags bind;
 				System.Reflection.MethodInfo methInfo = GetMethodInfoFromParentForm(methodstr, out bind);
 				if (methInfo != null) {
-					// Returns true when the parent has no such method; it is false only when the
-					// parent returns false. An exception is logged and also gives true.
+					// Returns true when the parent has no such method; it is false when the
+					// parent returns false. An exception is logged and gives false.
 					bret = (bool)methInfo.Invoke(this.ParentForm, bind, null, os, null);
 				}
 			}
 			catch {
 				UpdateStatusBarLog("Exception thrown by " + methodstr, null, null, null);
+				bret = false;
 			}
 			return bret;
 		}
@@ -1562,37 +1563,31 @@ namespace P3API {
 			if (hardware.GetMovingContainer(true)) {
 				errorstr = "Operation cancelled as a cap is being moved.";
 				UpdateStatusBarLog(errorstr, null, null, null);
-				return true;
+				Cursor.Current = Cursors.Default;
+				return false;
 			}
 
-			Thread thMove = new Thread(new ThreadStart(MoveContainerThread));
             try
             {
                 _fromID = fromID;
-                // Parameters go to the worker through fields, so only one MoveContainer may run at
-                // a time; GetMovingContainer above rejects a second call and
-                // SetMovingContainer(false) below clears that state.
+                // Parameters go to the move through fields, so only one MoveContainer may run at
+                // a time; GetMovingContainer above rejects a second call (one made from a UI event
+                // that the move pumps) and SetMovingContainer(false) below clears that state.
                 _toID = toID;
                 _toType = toType;
                 _micronx = micronx;
                 _microny = microny;
-                thMove.Start();
-
-                // Joins for at most 60 seconds; on timeout the thread may still be running, yet
-                // the method reports failure and goes on to clear the moving-container state.
-                bool Ret = thMove.Join(60000);
-
-                if (!Ret)
-                {
-                    _errorstr = "Operation did not complete in a reasonable time.";
-                    _moveContainerSuccess = false;
-                }
+                // The move runs on this (the UI) thread: it calls form and video methods, and it
+                // pumps UI messages itself while the stage moves.
+                MoveContainerThread();
             }
-            catch { }
+            catch (Exception exc) {
+                _errorstr = exc.Message;
+                _moveContainerSuccess = false;
+            }
 
 			errorstr = _errorstr;
 			hardware.SetMovingContainer(false);
-			thMove = null;
 			Cursor.Current = Cursors.Default;
 			return _moveContainerSuccess;
 		}
@@ -1601,7 +1596,7 @@ namespace P3API {
         private void MoveContainerThread() {
             _moveContainerSuccess = true;
             _errorstr = "";
-            // The worker clears the stop flag when it starts, so a StopOperationNow call made
+            // The move clears the stop flag when it starts, so a StopOperationNow call made
             // before this line has no effect on this move.
             stopHardwareOps = false;
 
@@ -2745,6 +2740,8 @@ namespace P3API {
                     errorstr = "Problem capturing items.";
                     UpdateStatusBarLog(errorstr, null, null, null);
 					StopDisplayProgressBar();
+					MoveLampDiffuser(savedpwrOn, true);
+					SetBrightness(brightness);
                     return false;
                 }
                 int timeOutCounter = 0;
@@ -3163,7 +3160,11 @@ namespace P3API {
 				lenschanged = true;
 				origobj = hardware.CurrentObjective;
 				cl_del = new instrumentDelegate(ChangeLensDone);
-				ChangeLens(0, out errormsg, cl_del);
+				if (!ChangeLens(0, out errormsg, cl_del)) {
+					if (bTrackball)
+						hardware.SetTrackball(true, null);
+					return false;
+				}
 				while (!lensChangeDone) {
 					System.Threading.Thread.Sleep(100);
 					Application.DoEvents();
@@ -3226,6 +3227,8 @@ namespace P3API {
 						System.IO.File.Delete(filename);
 					}
 					stitchImage.Save(filename, System.Drawing.Imaging.ImageFormat.Tiff);
+					stitchGraphics.Dispose();
+					stitchImage.Dispose();
 				}
 			}
 
@@ -3247,10 +3250,11 @@ namespace P3API {
 				lensChangeDone = false;
 				lenschanged = false;
 				instrumentDelegate ch_del = new instrumentDelegate(ChangeLensDone);
-				ChangeLens((int)origobj, out sendmsg, ch_del);
-				while (!lensChangeDone) {
-					System.Threading.Thread.Sleep(100);
-					Application.DoEvents();
+				if (ChangeLens((int)origobj, out sendmsg, ch_del)) {
+					while (!lensChangeDone) {
+						System.Threading.Thread.Sleep(100);
+						Application.DoEvents();
+					}
 				}
 				SetBrightness(hardware.GetNewBrightness());
 				StartVideo();
@@ -3373,8 +3377,11 @@ namespace P3API {
 			// returned as the new one.
 			if (brightness >= afLast) {
 				afNew = brightness;
+				if (bTrackball)
+					hardware.SetTrackball(true, null);
 				stmessage = "Completed fine autofocus." ;
 				UpdateStatusBarLog(stmessage, null, null, null);
+				Cursor.Current = Cursors.Default;
 				return true;
 			}
 
@@ -3694,10 +3701,10 @@ namespace P3API {
 				// The overlay is removed from the grabbed frame so that drawn marks are not
 				// mistaken for the laser spot.
 				image.SaveImageWithOverlay = false;
-				this.SaveImageToFile(name, 0, 0);
+				bool grabbed = this.SaveImageToFile(name, 0, 0);
 				image.SaveImageWithOverlay = tmp;
 				hardware.SetIRSettings(setting, savedPower, savedDuration, 0);
-				if (!System.IO.File.Exists(name)) {
+				if (!grabbed || !System.IO.File.Exists(name)) {
 					statusMsg = "Problem acquiring image for IR auto-locate.";
 					return false;
 				}
@@ -4172,6 +4179,8 @@ namespace P3API {
 					}
 					// Any old tile file is deleted first, so Save writes a fresh TIFF.
 					stitchImage.Save(filenameTile, System.Drawing.Imaging.ImageFormat.Tiff);
+					stitchGraphics.Dispose();
+					stitchImage.Dispose();
 				}
 				AddImageOverlayAndMeta(filenameTile, filename, ssi.StageX, ssi.StageY, ssi.AreaWidth, ssi.AreaHeight, fp);
 				UpdateStatusBarLog("Saved auto-document file: " + filename, null, null, null);
@@ -4225,55 +4234,59 @@ namespace P3API {
 						return;
 				}
 				RunScriptThread(filename);
-			} catch (Exception) {
+			} catch (Exception exc) {
+				UpdateStatusBarLog("Script file error: " + exc.Message, null, null, null);
 			}
 		}
 
 		private void RunScriptThread(string scriptfile) {
 			UpdateStatusBarLog("Run script file: " + scriptfile + ".", null, null, null);
 			StreamReader sr = new StreamReader(scriptfile);
-			string cmdstr = sr.ReadLine();
-			while (cmdstr != null) {
-				if (!ProcessScriptCommand(cmdstr)) {
-					break;
-				}
-				if (ScriptMode == RepeatMode.RepeatRun) {
-					// Once the loops run out, reading of the file resumes after the endrepeat
-					// line.
-					if (RepeatLoops < 1) {
-						ScriptMode = RepeatMode.ReadFile;
-						RepeatCommands.Clear();
-						CurrentRepeatCommand = 1;
+			try {
+				string cmdstr = sr.ReadLine();
+				while (cmdstr != null) {
+					if (!ProcessScriptCommand(cmdstr)) {
+						break;
+					}
+					if (ScriptMode == RepeatMode.RepeatRun) {
+						// Once the loops run out, reading of the file resumes after the endrepeat
+						// line.
+						if (RepeatLoops < 1) {
+							ScriptMode = RepeatMode.ReadFile;
+							RepeatCommands.Clear();
+							CurrentRepeatCommand = 1;
+							cmdstr = sr.ReadLine();
+						}
+						else {
+							// Replay starts at index 1, because index 0 holds the "repeat" line that
+							// was stored when saving began; replaying it would reset the loop.
+							cmdstr = (string)RepeatCommands[CurrentRepeatCommand];
+							CurrentRepeatCommand++;
+							// After the last stored command, one loop is used up and replay wraps back
+							// to index 1.
+							if (CurrentRepeatCommand >= RepeatCommands.Count) {
+								RepeatLoops--;
+								CurrentRepeatCommand = 1;
+							}
+						}
+					} else {
+						if (ScriptMode == RepeatMode.RepeatSave)
+							RepeatCommands.Add(cmdstr);
 						cmdstr = sr.ReadLine();
 					}
-					else {
-						// Replay starts at index 1, because index 0 holds the "repeat" line that
-						// was stored when saving began; replaying it would reset the loop.
-						cmdstr = (string)RepeatCommands[CurrentRepeatCommand];
-						CurrentRepeatCommand++;
-						// After the last stored command, one loop is used up and replay wraps back
-						// to index 1.
-						if (CurrentRepeatCommand >= RepeatCommands.Count) {
-							RepeatLoops--;
-							CurrentRepeatCommand = 1;
-						}
+					Application.DoEvents();
+					if (DidUserAbortOperation()) {
+						RepeatCommands.Clear();
+						ScriptMode = RepeatMode.ReadFile;
+						CurrentRepeatCommand = 1;
+						ClearEscapeKey();
+						UpdateStatusBarLog("User cancelled.", null, null, null);
+						break;
 					}
-				} else {
-					if (ScriptMode == RepeatMode.RepeatSave)
-						RepeatCommands.Add(cmdstr);
-					cmdstr = sr.ReadLine();
 				}
-				Application.DoEvents();
-				if (DidUserAbortOperation()) {
-					RepeatCommands.Clear();
-					ScriptMode = RepeatMode.ReadFile;
-					CurrentRepeatCommand = 1;
-					ClearEscapeKey();
-					UpdateStatusBarLog("User cancelled.", null, null, null);
-					break;
-				}
+			} finally {
+				sr.Close();
 			}
-			sr.Close();
 			UpdateStatusBarLog("Script file " + scriptfile + " completed.", null, null, null);
 		}
 

@@ -51,7 +51,7 @@ namespace P3API
 					components.Dispose();
 			}
 		}
-
+			base.Dispose(disposing);
 	}
 		private void P3FadingDialog_Load(object sender, System.EventArgs e)
 		{
@@ -329,36 +329,43 @@ namespace P3API
 			}
 
 			if (timeLeft > 0.75f)
-				Opacity = (double)((1-timeLeft)/0.25f);
+				Opacity = (double)(_startOpacity*(1-timeLeft)/0.25f);
 			else if (timeLeft < 0.25f)
-				Opacity = (double)(timeLeft/0.25f);
+				Opacity = (double)(_startOpacity*timeLeft/0.25f);
 			else
 				Opacity = (double)_startOpacity;
 		}
 
 		private void CountDownTimer()
 		{
-			float opacity = 0;
-
-			while (ShowTimer.GetElapsedTime() < _showTime)
+			try
 			{
-				// For example, at 2 s elapsed of an 8 s show the value is 0.75, right where the
-				// fade-in ends.
-				opacity = 1.0f - (float)ShowTimer.GetElapsedTime()/_showTime;
-				// Delegation
-				if (this.InvokeRequired == true)
-					this.Invoke(new UpdateOpacityEventHandler(UpdateOpacity), new object[] {opacity});
-			
-				// Polls about every 100 ms. Opacity is only updated when the call is marshalled to
-				// the UI thread.
-				System.Windows.Forms.Application.DoEvents();
-				System.Threading.Thread.Sleep(100);
-			}
+				float opacity = 0;
 
-			if (this.InvokeRequired == true)
-				this.Invoke(new HideDialogEventHandler(HideDialog));
-			else
-				HideDialog();
+				while (ShowTimer.GetElapsedTime() < _showTime)
+				{
+					// For example, at 2 s elapsed of an 8 s show the value is 0.75, right where the
+					// fade-in ends.
+					opacity = 1.0f - (float)ShowTimer.GetElapsedTime()/_showTime;
+					// Delegation
+					if (this.InvokeRequired == true)
+						this.Invoke(new UpdateOpacityEventHandler(UpdateOpacity), new object[] {opacity});
+			
+					// Polls about every 100 ms. Opacity is only updated when the call is marshalled to
+					// the UI thread.
+					System.Windows.Forms.Application.DoEvents();
+					System.Threading.Thread.Sleep(100);
+				}
+
+				if (this.InvokeRequired == true)
+					this.Invoke(new HideDialogEventHandler(HideDialog));
+				else
+					HideDialog();
+			}
+			catch (InvalidOperationException)
+			{
+				// The dialog was disposed while it counted down: nothing is left to fade or hide.
+			}
 		}
 		
 		/// <summary>

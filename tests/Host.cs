@@ -82,11 +82,21 @@ namespace P3API.Tests
 	}
 
 	/// <summary>
-	/// A host that also answers the control's SetFocus and ChangeLensExt calls, and records them.
+	/// A host that also answers the control's SetFocus, ChangeLensExt and StopVideo calls, and
+	/// records them; its frame grabs fail while FailFrames is set.
 	/// </summary>
 	public class RecordingHost : HostForm
 	{
 		public ArrayList Calls = new ArrayList();
+		public bool FailFrames = false;
+
+		public new bool SaveImageToFile(string filename, int width, int height) {
+			return !FailFrames && base.SaveImageToFile(filename, width, height);
+		}
+
+		public void StopVideo() {
+			Calls.Add(InvokeRequired ? "StopVideo off the UI thread" : "StopVideo");
+		}
 
 		public void SetFocus(float focusValue) {
 			Calls.Add("SetFocus " + focusValue);

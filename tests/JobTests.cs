@@ -103,12 +103,16 @@ namespace P3API.Tests
 
 		[Fact]
 		public void CapsArePlacedOffloadedAndReplaced() {
-			using (Host h = new Host()) {
+			RecordingHost form = new RecordingHost();
+			using (Host h = new Host(form)) {
 				string reports = Path.Combine(h.Api.files.applicationFolder, "Users", Environment.UserName, "Reports");
 				int before = Directory.GetFiles(reports).Length;
 				string err;
 
 				h.PlaceCap1();
+				// The move calls the host on the UI thread.
+				Assert.Contains("StopVideo", form.Calls.ToArray());
+				Assert.DoesNotContain("StopVideo off the UI thread", form.Calls.ToArray());
 				containerLocation cap = h.Cap(1);
 				Assert.Equal(new PointF(137500, 38000), new PointF(cap.currentLocationX, cap.currentLocationY));
 				Assert.True(h.Api.ActiveCapOnSlide());
@@ -231,7 +235,8 @@ namespace P3API.Tests
 
 		[Fact]
 		public void IRSpotAndSavedDefaults() {
-			using (Host h = new Host()) {
+			RecordingHost form = new RecordingHost();
+			using (Host h = new Host(form)) {
 				string msg;
 				Assert.False(h.Api.AutoLocateIRSpot(0, true, out msg));
 				Assert.Equal(h.Api.GetMessage(msgID.errIDNoCapOnSlide), msg);
@@ -243,6 +248,12 @@ namespace P3API.Tests
 				Assert.True(h.Api.GetPixelPosition(hardwareMember.stageIROffset, out px, out py));
 				Assert.InRange(px, 351, 353);
 				Assert.InRange(py, 227, 229);
+
+				// A failed frame grab: the frame left by the run above is not analysed.
+				form.FailFrames = true;
+				Assert.False(h.Api.AutoLocateIRSpot(0, true, out msg));
+				Assert.False(h.Api.IRLocated);
+				form.FailFrames = false;
 
 				string file = h.Api.files.GetXMLFilename(XMLFile.INSTRSETTINGS, false);
 				Assert.True(h.Api.SaveDefaultsForIRLocate(55));
@@ -268,6 +279,12 @@ namespace P3API.Tests
 				Assert.True(h.Api.AutofocusFine(100, out afNew, out afZ));
 				Assert.InRange(afZ, 992, 1008);
 				Assert.True(afNew > start);
+				// Focus not below the last value: no search, and the trackball is on again.
+				bool wasOn;
+				h.Api.hardware.SetTrackball(true, out wasOn);
+				Assert.True(h.Api.AutofocusFine(0, out afNew, out afZ));
+				h.Api.hardware.SetTrackball(true, out wasOn);
+				Assert.True(wasOn);
 
 				Assert.True(h.Api.AutoBrightness(80, 5));
 				Assert.InRange(h.Form.camera.GetBrightnessIndex(), 76, 84);
@@ -371,6 +388,12 @@ namespace P3API.Tests
 				}
 				Assert.Null(VisibleDialog());
 			}
+
+			// Disposing the dialog releases its window.
+			P3FadingDialog dialog = new P3FadingDialog();
+			dialog.ShowMessage("t", "counting down", null, 1, 1, true);
+			dialog.Dispose();
+			Assert.True(dialog.IsDisposed);
 		}
 
 		private static Form VisibleDialog() {
