@@ -1581,7 +1581,8 @@ namespace P3API {
                 // pumps UI messages itself while the stage moves.
                 MoveContainerThread();
             }
-            catch (Exception exc) {
+            catch (Exception exc)
+            {
                 _errorstr = exc.Message;
                 _moveContainerSuccess = false;
             }

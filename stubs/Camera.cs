@@ -53,7 +53,7 @@ namespace P3Example
 		}
 
 		// Grey level of every pixel, row by row.
-		public byte[] GetGreyFrame() {
+		private byte[] GetGreyFrame() {
 			HardwareManager.hardwareManager hw = p3.hardware;
 			byte[] grey = new byte[FrameWidth * FrameHeight];
 
