@@ -484,7 +484,7 @@ namespace P3API {
 		public bool SetStageOffsets(hardwareMember offsetType, int pixelX, int pixelY) {
 
             int left, width, height, top;
-            GetVideoDimensions(out left, out top, out width, out height);
+            GetVideoDimensions(out top, out left, out width, out height);
 
             // Pixel offsets are taken from the video centre. Example: pixel 400 in a 640-wide view
             // is 80 px right of centre.
@@ -505,7 +505,7 @@ namespace P3API {
 			}
 
             int left, width, height, top;
-            GetVideoDimensions(out left, out top, out width, out height);
+            GetVideoDimensions(out top, out left, out width, out height);
 
 			float micronX, micronY;
 			string errstr;
@@ -1501,10 +1501,10 @@ namespace P3API {
 			int slideID;
 			container.GetSlideIDAtPosition(curX, curY, out slideID);
 
-			float caparea, slidewidth, slideheight, slideThickness;
+			float slideX, slideWidth, slideY, slideHeight;
 			if (slideID > 0) {
-				hardware.container.GetSlideInfo(slideID, out caparea, out slideheight, out slidewidth, out slideThickness);
-				hardware.SetStageRegionInfo(slideID, caparea, slidewidth, slideheight, slideThickness, out error);
+				hardware.container.GetSlideInfo(slideID, out slideX, out slideY, out slideWidth, out slideHeight);
+				hardware.SetStageRegionInfo(slideID, slideX, slideWidth, slideY, slideHeight, out error);
 			} else
 				hardware.SetStageRegionInfo(curX, curY, out error);
 
@@ -1711,17 +1711,17 @@ namespace P3API {
             // or beyond an edge of the specified slide.
             float moveX = xMove;
             float moveY = yMove;
-            float xavail, yavail, fromLeft, fromBottom;
+            float fromRight, fromLeft, fromBottom;
             if (toSlide) {
-                float tmpx;
-                container.GetLCMOffsets(_toID, out tmpx, out fromBottom, out fromLeft, out xavail, true);
+                float fromTop;
+                container.GetLCMOffsets(_toID, out fromTop, out fromBottom, out fromLeft, out fromRight, true);
                 // minX and maxX bound the cap centre so that the whole cap, including its radius,
                 // stays inside the slide's usable LCM area. Because X and Y decrease across the
                 // slide, "min" is the larger value.
-                float minX = toLoc.currentLocationX - xavail - fromLoc.radius;
+                float minX = toLoc.currentLocationX - fromRight - fromLoc.radius;
                 float minY = toLoc.currentLocationY - fromBottom - fromLoc.radius;
                 float maxX = (toLoc.currentLocationX - toLoc.width + fromLeft + fromLoc.radius);
-                float maxY = (toLoc.currentLocationY - toLoc.height + tmpx + fromLoc.radius);
+                float maxY = (toLoc.currentLocationY - toLoc.height + fromTop + fromLoc.radius);
                 // Clamps to the range [maxX, minX]. Example: minX 70000, maxX 55000, moveX 72000
                 // gives 70000.
                 moveX = moveX > minX ? minX : moveX < maxX ? maxX : moveX;
@@ -2219,10 +2219,9 @@ namespace P3API {
 
 		public materialType GetActiveSlidesType() {
 			materialType mtype = materialType.materialTypeNone;
-			int x, y;
-			GetCapSlideInfo(out x, out y);
-			// The second out value of GetCapSlideInfo is the slide ID.
-			global::Container.container slide = container.GetLCMContainer(y);
+			int capID, slideID;
+			GetCapSlideInfo(out capID, out slideID);
+			global::Container.container slide = container.GetLCMContainer(slideID);
 			if (slide != null) {
 				mtype = slide.MaterialType;
 			}
@@ -2826,11 +2825,11 @@ namespace P3API {
 			float curX, curY;
 			container.GetActiveCapPosition(out curX, out curY);
 
-			float dia;
-			container.GetCapTypeRadius(materialType.materialTypeRed, out dia);
+			float radius;
+			container.GetCapTypeRadius(materialType.materialTypeRed, out radius);
 			// Squares the radius once, so PointInCircle can compare squared distances. The
 			// red-material cap radius is used for every cap.
-			dia = dia * dia;
+			radius = radius * radius;
 			
 			int prevItemsIndex = -1;
 			int prevI = -1;
@@ -2847,7 +2846,7 @@ namespace P3API {
 				}
 				// In simulate mode no point is tested or shifted, so the count stays 0.
 				if (!Simulate()) {
-					if (ignorePoints || Cap.PointInCircle(mp.X, mp.Y, curX, curY, dia)) {
+					if (ignorePoints || Cap.PointInCircle(mp.X, mp.Y, curX, curY, radius)) {
 						mp.X -= offsetX;
 						mp.Y -= offsetY;
 					}
@@ -2997,7 +2996,7 @@ namespace P3API {
 			if (widthVid == 0f || heightVid == 0f)
             {
                 int left, width, height, top;
-                GetVideoDimensions(out left, out top, out width, out height);
+                GetVideoDimensions(out top, out left, out width, out height);
 
 				widthVid = width;
                 heightVid = height;
@@ -3956,18 +3955,18 @@ namespace P3API {
 			bool bTrackball;
 			string errstr;
 			int newRegionID;
-			float x1, x2, y1, y2;
+			float slideX, slideWidth, slideY, slideHeight;
 			if (!hardware.SetTrackball(false, out bTrackball))
 				return false;
 
 			UpdateStatusBarLog("Moving to specified stage position...", null, null, null);
 			container.GetSlideIDAtPosition(micronX, micronY, out newRegionID);
 			if (newRegionID > 0) {
-				hardware.container.GetSlideInfo(newRegionID, out x1, out y1, out x2, out y2);
-				hardware.SetStageRegionInfo(newRegionID, x1, x2, y1, y2, out errstr);
+				hardware.container.GetSlideInfo(newRegionID, out slideX, out slideY, out slideWidth, out slideHeight);
+				hardware.SetStageRegionInfo(newRegionID, slideX, slideWidth, slideY, slideHeight, out errstr);
 				if (setActive) {
-					int camID, oldRegionID;
-					GetCapSlideInfoMicron(out camID, out oldRegionID);
+					int capID, oldRegionID;
+					GetCapSlideInfoMicron(out capID, out oldRegionID);
 				if (oldRegionID != newRegionID)
 						GotoSlide(newRegionID);
 				}
@@ -4357,8 +4356,8 @@ namespace P3API {
 					case "objective": // change objective
 						try {
 							id = objStrToID(cmdline.Substring(pos+1).ToLower());
-							int prevID = (int)id;
-							if (hardware.ChangeLens(prevID, out curstr, null))	{
+							int newLens = (int)id;
+							if (hardware.ChangeLens(newLens, out curstr, null))	{
                                 while (hardware.ThreadRunning()) {
 	    							Application.DoEvents();
 					    			System.Threading.Thread.Sleep(50);
@@ -4366,7 +4365,7 @@ namespace P3API {
 							} else {
 								StartVideo();
 							}
-                            ChangeLensExt(prevID);
+                            ChangeLensExt(newLens);
 			    				UpdateOverlay();
 						} catch {
 						}
