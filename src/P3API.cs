@@ -1905,7 +1905,7 @@ namespace P3API {
 			if (!changeLens)
 				return false;
 
-			ret = ChangeNextHighestLens((float)tmp.depth, out err, true);
+			ret = ChangeNextHighestLens(tmp.depth, out err, true);
 			return ret;
 		}
 
@@ -2025,7 +2025,6 @@ namespace P3API {
 		}
 
 		public void GotoSlide(int islide) {
-            System.Type[] types = new System.Type[0];
             System.Reflection.BindingFlags bind;
 			System.Reflection.MethodInfo methInfo = GetMethodInfoFromParentForm("GotoSlide", out bind);
 			object[] objs = new object[1];
@@ -2108,8 +2107,8 @@ namespace P3API {
 			slideInfo.width -= (slideInfo.slideOffsetLeft + slideInfo.slideOffsetRight);
 			slideInfo.height -= (slideInfo.slideOffsetTop + slideInfo.slideOffsetBottom);
 
-			xmicron = (float)x * ovMicronPerPixel;
-			ymicron = (float)y * ovMicronPerPixely;
+			xmicron = x * ovMicronPerPixel;
+			ymicron = y * ovMicronPerPixely;
 		}
 
 		public bool ScalePointsFromStageToOverview(int slide, out int xop, out int yop, int w, int h, float xsm, float ysm,
@@ -2851,9 +2850,8 @@ namespace P3API {
 						mp.Y -= offsetY;
 					}
 					else {
-						int j1 = i;
 						itemsExcluded.Add(n);
-						for (int j = prevI; j < j1; j++) {
+						for (int j = prevI; j < i; j++) {
 							MicronPoint mp1 = (MicronPoint)points[j];
 							mp1.Status = drawingItemStatus.drawingItemUnselected;
 							numberOut++;
@@ -3307,7 +3305,7 @@ namespace P3API {
 			// The coarse search runs only when the image is dim (brightness below 5 and changing
 			// little), or below afParam[9]; otherwise fine search only.
 			if ((brightness < 5 &&
-				(float)Math.Abs(brightness - newBrightness)/brightness < (afParam[0] - 1.0f)) ||
+				Math.Abs(brightness - newBrightness)/brightness < (afParam[0] - 1.0f)) ||
 				brightness < afParam[9] ) {
 				hardware.MoveFocusAFStart(out curZ);
 				afCount = (int)afParam[3];
@@ -3391,7 +3389,7 @@ namespace P3API {
 			GetFocusBrightness(out newBrightness, out newBrightness1);
             int delayMsecs = (int)afParam[7];
             int afCount;
-			if ((float)Math.Abs(brightness - newBrightness)/brightness  < (afParam[0] - 1.0f) ||
+			if (Math.Abs(brightness - newBrightness)/brightness  < (afParam[0] - 1.0f) ||
 				brightness < afParam[9] )
             {
 				afCount = (int)afParam[4];

@@ -22,7 +22,7 @@ namespace P3API
 
 		private float _showTime = 0;
 		private bool _fadeAway = false;
-		private float _startOpacity = (float)1.0;
+		private float _startOpacity = 1.0f;
 		private TestTimer ShowTimer = new TestTimer();
 		private bool MouseOnDialog = false;
 		private System.Windows.Forms.PictureBox pictureBox1;
@@ -292,7 +292,7 @@ namespace P3API
 			if (msgText != null)
 			{
 				MessageText.Text = msgText;
-				int lines = (int)Math.Ceiling((double)msgText.Length/(double)30);
+				int lines = (int)Math.Ceiling((double)msgText.Length/30);
 				// 15 is the margin between box and text, 
 				boxHeight = 15 + lines * MessageText.Font.Height;
 			}
@@ -329,11 +329,11 @@ namespace P3API
 			}
 
 			if (timeLeft > 0.75f)
-				Opacity = (double)(_startOpacity*(1-timeLeft)/0.25f);
+				Opacity = _startOpacity*(1-timeLeft)/0.25f;
 			else if (timeLeft < 0.25f)
-				Opacity = (double)(_startOpacity*timeLeft/0.25f);
+				Opacity = _startOpacity*timeLeft/0.25f;
 			else
-				Opacity = (double)_startOpacity;
+				Opacity = _startOpacity;
 		}
 
 		private void CountDownTimer()
@@ -398,7 +398,7 @@ namespace P3API
 			// Sets full opacity once per entry, since MouseEnter and MouseHover both route here.
 			if (MouseOnDialog == false)
 			{
-				Opacity = (double)1;
+				Opacity = 1;
 				MouseOnDialog = true;
 			}
 		}
