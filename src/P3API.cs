@@ -3565,9 +3565,8 @@ namespace P3API {
 			string statusMsg = "Changing objective lens...";
 			UpdateStatusBarLog(statusMsg, null, null, null);
 
-			// Lens index 6 shows the 100X warning before the change; it matches obj100X in
-			// objStrToID.
-			if (newLens == 6) {
+			// The 100X objective shows a warning before the change.
+			if (newLens == (int)objectiveID.obj100X) {
 				string rstring = GetMessage(msgID.errID100XWarnMsg);
 				MessageBox.Show(rstring, "Changing to 100X objective", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
